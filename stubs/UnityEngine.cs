@@ -262,9 +262,9 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public float spatialBlend;
 
-        public void Play() => Console.WriteLine($"[Audio] {clip} plays on {name} at pitch {pitch}");
+        public void Play() => Console.WriteLine($"[Audio {Time.time:0.00} s] {clip} plays on {name} at pitch {pitch}");
         public void Stop() { }
-        public void PlayOneShot(AudioClip oneShot) => Console.WriteLine($"[Audio] {oneShot} plays on {name} at pitch {pitch}");
+        public void PlayOneShot(AudioClip oneShot) => Console.WriteLine($"[Audio {Time.time:0.00} s] {oneShot} plays on {name} at pitch {pitch}");
     }
 
     // A bundle is a JSON file: each asset's name maps to its description. A clip needs none; a
