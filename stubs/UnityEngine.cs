@@ -13,9 +13,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        private string objectName;
-
-        public virtual string name { get => objectName; set => objectName = value; }
+        public virtual string name { get; set; }
 
         // Clones the object, its children and its components' field values into a live object
         // named "<name>(Clone)", then runs Awake on the clone's behaviours.
@@ -64,7 +62,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-        private bool isLive;
 
         public GameObject(string name) : this(name, true) { }
 
@@ -87,7 +84,6 @@ namespace UnityEngine
 
         internal void Activate()
         {
-            isLive = true;
             live.Add(this);
             foreach (Transform child in transform.children)
                 child.gameObject.Activate();
@@ -99,7 +95,7 @@ namespace UnityEngine
         {
             var component = new T();
             Attach(component);
-            if (isLive && component is MonoBehaviour behaviour)
+            if (live.Contains(this) && component is MonoBehaviour behaviour)
                 behaviour.Send("Awake");
             return component;
         }
