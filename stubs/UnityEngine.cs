@@ -166,8 +166,6 @@ namespace UnityEngine
             this.y = y;
             this.z = z;
         }
-
-        public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public struct Quaternion
@@ -258,9 +256,12 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public float spatialBlend;
 
-        public void Play() => Console.WriteLine($"[Audio {Time.time:0.00} s] {clip} plays on {name} at pitch {pitch}");
+        public void Play() => Print(clip);
         public void Stop() { }
-        public void PlayOneShot(AudioClip oneShot) => Console.WriteLine($"[Audio {Time.time:0.00} s] {oneShot} plays on {name} at pitch {pitch}");
+        public void PlayOneShot(AudioClip oneShot) => Print(oneShot);
+
+        private void Print(AudioClip played) =>
+            Console.WriteLine($"[Audio {Time.time:0.00} s] {played} plays on {name} at pitch {pitch}");
     }
 
     // A bundle is a JSON file: each asset's name maps to its description. A clip needs none; a
