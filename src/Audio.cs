@@ -28,14 +28,13 @@ public class MikuFumoSqueeze : MonoBehaviour
     {
         // Awake stops here if the child is missing, so no AudioSource is made and no use handler
         // is hooked up; the toy then stays silent.
-        Transform found = transform.Find("miku");
-        if (found == null)
+        miku = transform.Find("miku");
+        if (miku == null)
         {
             Debug.LogError("[HatsuneMikuFumo] Model 'miku' not found!");
             return;
         }
 
-        miku = found;
         originalScale = miku.localScale;
 
         GameObject audioObject = new GameObject("MikuFumoSqueezeAudio");
